@@ -31,7 +31,7 @@ namespace VVVV.Nodes
 		{
 			var FixedIndicesList = new List<Vector3D>();
 		
-			for (int i = 0; i < SpreadMax; i++)
+			for (int i = 0; i < Indices.SliceCount; i++)
 			{
 				// The cast truncates each index component toward zero, so 2.9 selects vertex 2.
 				var Line1 = VMath.Dist(Vertices[(int)Indices[i].x], Vertices[(int)Indices[i].y]);
