@@ -177,6 +177,8 @@ namespace VVVV.Nodes
 				}
 			
                 
+				if (!FTex1.ContainsKey(OnDevice))
+					return;
 				texture = FTex1[OnDevice];
                 Surface surface = texture.GetSurfaceLevel(0);
                 // Discard tells the driver the old contents are not needed, because the whole

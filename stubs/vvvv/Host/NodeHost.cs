@@ -123,11 +123,12 @@ namespace VVVV.Hosting
             {
                 Console.Error.WriteLine("Frame " + FFrame + ": " + e);
             }
-            AfterEvaluate();
-            return string.Join("; ", FOutputs.Select(p => p.Key + "=" + Format(p.Value)));
+            var printed = FOutputs.Select(p => p.Key + "=" + Format(p.Value)).ToList();
+            AfterEvaluate(printed);
+            return string.Join("; ", printed);
         }
 
-        partial void AfterEvaluate();
+        partial void AfterEvaluate(List<string> printed);
         partial void BeforeDispose();
 
         /// <summary>Ends the run: a node that is IDisposable is disposed.</summary>
