@@ -58,7 +58,8 @@ namespace VVVV.PluginInterfaces.V2
 
     public interface IDiffSpread<T> : ISpread<T> { bool IsChanged { get; } }
 
-    /// <summary>A pin's slices; reading and writing wrap around the slice count as in vvvv.</summary>
+    /// <summary>A pin's slices; reading and writing wrap around the slice count as in vvvv.
+    /// One lock guards the slices, so a node's own thread may write a pin while the host reads it.</summary>
     public class Spread<T> : IDiffSpread<T>
     {
         readonly List<T> FSlices = new List<T>();
@@ -69,8 +70,8 @@ namespace VVVV.PluginInterfaces.V2
 
         public T this[int index]
         {
-            get { return FSlices[Wrap(index)]; }
-            set { FSlices[Wrap(index)] = value; }
+            get { lock (FSlices) return FSlices[Wrap(index)]; }
+            set { lock (FSlices) FSlices[Wrap(index)] = value; }
         }
 
         int Wrap(int index)
@@ -81,11 +82,14 @@ namespace VVVV.PluginInterfaces.V2
 
         public int SliceCount
         {
-            get { return FSlices.Count; }
+            get { lock (FSlices) return FSlices.Count; }
             set
             {
-                if (value < FSlices.Count) FSlices.RemoveRange(value, FSlices.Count - value);
-                while (FSlices.Count < value) FSlices.Add(NewSlice());
+                lock (FSlices)
+                {
+                    if (value < FSlices.Count) FSlices.RemoveRange(value, FSlices.Count - value);
+                    while (FSlices.Count < value) FSlices.Add(NewSlice());
+                }
             }
         }
 
@@ -101,11 +105,14 @@ namespace VVVV.PluginInterfaces.V2
         public void AssignFrom(IEnumerable<T> values)
         {
             var copy = new List<T>(values);
-            FSlices.Clear();
-            FSlices.AddRange(copy);
+            lock (FSlices)
+            {
+                FSlices.Clear();
+                FSlices.AddRange(copy);
+            }
         }
 
-        public IEnumerator<T> GetEnumerator() { return FSlices.GetEnumerator(); }
+        public IEnumerator<T> GetEnumerator() { lock (FSlices) return new List<T>(FSlices).GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 }
