@@ -89,10 +89,30 @@ namespace VVVV.Nodes.Tests
         public static void EmptyConfigWaitsAndNoDepthNodeIsReported()
         {
             var host = Load();
-            var waiting = host.Frame("Skeleton=1");
+            var error = new StringWriter();
+            Console.SetError(error);
+            var waiting = host.Frame("Skeleton=1; AlignTextures=1");
+            Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true });
+            Assert.DoesNotContain("Exception", error.ToString());
             Assert.Equal("0", Pin(waiting, "UsersTexture"));
+            Assert.Equal("0", Pin(waiting, "RgbTexture"));
+            Assert.Equal("0", Pin(waiting, "MaskTexture"));
             var missing = host.Frame("Config=" + Examples + "nodepth.xml; MessageAppend=0");
             Assert.Equal("Viewer must have a depth node!", Pin(missing, "Message"));
+            host.Frame("Config=" + Examples + "config.xml");
+            Until(host, f => Pin(f, "TrackedUsersId") == "1");
+            host.Finish();
+        }
+
+        public static void DepthOnlyConfigWithSkeletonOffDrawsUsersWithoutBackground()
+        {
+            var config = File.ReadAllText(Examples + "config.xml").Replace("scene.rec", Examples + "scene.rec");
+            var path = AppDomain.CurrentDomain.BaseDirectory + "depthonly.xml";
+            File.WriteAllText(path, config.Substring(0, config.IndexOf("    <Node type=\"Image\">")) + "  </ProductionNodes>\n</OpenNI>");
+            var host = Load();
+            host.Frame("Config=" + path + "; Texturing=1; RenderLabels=1");
+            var frame = Until(host, f => Pin(f, "UsersTexture") != "0" && Texture.FromComPointer(int.Parse(Pin(f, "UsersTexture"))).Pixels[7] == 255);
+            Assert.Equal(0, Texture.FromComPointer(int.Parse(Pin(frame, "UsersTexture"))).Pixels[3]);
             host.Finish();
         }
     }

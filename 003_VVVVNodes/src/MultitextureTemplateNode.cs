@@ -189,13 +189,14 @@ namespace VVVV.Nodes
                 rect.Data.WriteRange(bitmapPointer, (long)(w * h * 4));
 
                 surface.UnlockRectangle();
+                surface.Dispose();
 			}
 			
 			
             if (ForPin == FTexOut2)
             {
                 Texture texture;
-                if (!FTex2.ContainsKey(OnDevice))
+                if (!FTex2.ContainsKey(OnDevice) && RgbPointer != IntPtr.Zero)
                 {
                     texture = new Texture(dev, w, h, 1, Usage.None, Format.A8R8G8B8, Pool.Managed);
 
@@ -204,7 +205,8 @@ namespace VVVV.Nodes
                     FLogger.Log(LogType.Debug, "Tex 2 Done");
                 }
 
-
+                if (!FTex2.ContainsKey(OnDevice))
+                    return;
                 texture = FTex2[OnDevice];
                 Surface surface = texture.GetSurfaceLevel(0);
                 DataRectangle rect = surface.LockRectangle(LockFlags.Discard);
@@ -213,6 +215,7 @@ namespace VVVV.Nodes
                 rect.Data.WriteRange(RgbPointer, (long)(w * h * 4));
 
                 surface.UnlockRectangle();
+                surface.Dispose();
             }
 
 
@@ -220,7 +223,7 @@ namespace VVVV.Nodes
             {
 
                 Texture texture;
-                if (!FTex3.ContainsKey(OnDevice))
+                if (!FTex3.ContainsKey(OnDevice) && MaskPointer != IntPtr.Zero)
                 {
                     // L8 stores one byte per pixel, which is why the mask copy below is w*h bytes
                     // (307,200 at 640x480) rather than w*h*4.
@@ -231,7 +234,8 @@ namespace VVVV.Nodes
                     FLogger.Log(LogType.Debug, "Tex 3 Done");
                 }
 
-
+                if (!FTex3.ContainsKey(OnDevice))
+                    return;
                 texture = FTex3[OnDevice];
                 Surface surface = texture.GetSurfaceLevel(0);
                 DataRectangle rect = surface.LockRectangle(LockFlags.Discard);
@@ -240,6 +244,7 @@ namespace VVVV.Nodes
                 rect.Data.WriteRange(MaskPointer, (long)(w * h));
 
                 surface.UnlockRectangle();
+                surface.Dispose();
             }
 		}
 		

@@ -42,7 +42,7 @@ namespace VVVV.Nodes
 
                 ushort* pDepth = (ushort*)depthMD.DepthMapPtr.ToPointer();
                 ushort* pLabels = (ushort*)sceneMD.LabelMapPtr.ToPointer();
-                byte* pRgb = (byte*)RGB_image.GetImageMapPtr().ToPointer();
+                byte* pRgb = RGB_image != null ? (byte*)RGB_image.GetImageMapPtr().ToPointer() : null;
                 byte* pRgbOut = (byte*)RgbPointer.ToPointer();
                 byte* pMask = (byte*)MaskPointer.ToPointer();
                 Dictionary<ushort, Point> centres = new Dictionary<ushort, Point>();
@@ -71,7 +71,7 @@ namespace VVVV.Nodes
                         pDest[2] = c.R;
                         pDest[3] = c.A;
 
-                        if (shouldDrawRGB)
+                        if (shouldDrawRGB && pRgb != null)
                         {
                             pRgbOut[0] = pRgb[2];
                             pRgbOut[1] = pRgb[1];

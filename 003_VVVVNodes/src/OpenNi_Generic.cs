@@ -186,7 +186,8 @@ namespace VVVV.Nodes
             context = new Context(FPinInConfig[0]);
             depth = context.FindExistingNode(NodeType.Depth) as DepthGenerator;
             RGB_image = context.FindExistingNode(xn.NodeType.Image) as ImageGenerator;
-            RGB_image.SetPixelFormat(xn.PixelFormat.RGB24);
+            if (RGB_image != null)
+                RGB_image.SetPixelFormat(xn.PixelFormat.RGB24);
             
 
             if (depth == null)
@@ -265,6 +266,12 @@ namespace VVVV.Nodes
         /// </summary>
         private void initSkeletonDetection()
         {
+            // Without a user generator yet, detection is only flagged; initKinect starts it.
+            if (userGenerator == null)
+            {
+                shouldDetectSkeleton = true;
+                return;
+            }
 
             if (skeletonCapbility == null)
             {
@@ -279,6 +286,8 @@ namespace VVVV.Nodes
                 calibPose = skeletonCapbility.GetCalibrationPose();
             }
 
+            userGenerator.NewUser -= userGenerator_NewUser;
+            userGenerator.LostUser -= userGenerator_LostUser;
             userGenerator.NewUser += userGenerator_NewUser;
             userGenerator.LostUser += userGenerator_LostUser;
             poseDetectionCapability.PoseDetected += poseDetectionCapability_PoseDetected;
@@ -306,7 +315,9 @@ namespace VVVV.Nodes
         {
             shouldDetectSkeleton = false;
             trackedUsers = new List<uint>();
-
+            // Detection that was never started has nothing to detach or stop.
+            if (poseDetectionCapability == null)
+                return;
 
             // Only the pose and calibration handlers are detached here; the user events stay
             // attached.
@@ -620,9 +631,9 @@ namespace VVVV.Nodes
             {
                 trackingColor = FTrackingColorIn[0].Color;
             }
-            if (FAlignTexturesIn.IsChanged)
+            if (FAlignTexturesIn.IsChanged && depth != null)
             {
-                if (FAlignTexturesIn[1])
+                if (FAlignTexturesIn[0])
                 {
                     // Moves the depth viewpoint onto the colour camera so both images line up
                     // pixel for pixel; the else branch returns depth to its own viewpoint.

@@ -92,5 +92,8 @@ namespace SlimDX.Direct3D9
         }
 
         public void UnlockRectangle() { }
+
+        /// <summary>The wrapper holds no reference of its own here.</summary>
+        public void Dispose() { }
     }
 }
