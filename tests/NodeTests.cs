@@ -137,11 +137,14 @@ namespace VVVV.Nodes.Tests
             Assert.Equal("0.6,0.6", Pin(f[0], "Search Radius"));
             Assert.Equal("0.5 0,1 1", Pin(f[1], "Pos"));
             Assert.Equal("0,1", Pin(f[1], "id"));
+            Assert.Equal("0,0", Pin(f[1], "Available"));
             Assert.Equal("0.9 0,1 1", Pin(f[2], "Pos"));
             Assert.Equal("2,0", Pin(f[2], "Timer"));
             Assert.Equal("0", Pin(f[3], "id"));
             Assert.Equal("2", Pin(f[3], "FaceCounter"));
             Assert.Equal("1", Pin(f[4], "FaceCounter"));
+            var g = Frames(Dll, Node, "Pos=0 0; Size=0.2 0.6; initial Timer=0", "Pos=5 5");
+            Assert.Equal("1", Pin(g[1], "id"));
         }
 
         public static void RadiusAndFitnessDecideTheMatch()

@@ -322,7 +322,15 @@ namespace VVVV.Nodes {
                     // if tracking.track is matched
                     if (rIndex != -1) {
                         used[rIndex] = true;
+                        tracker.available = false;
                         tracker.update(rects[rIndex]);
+                    } else {
+                        // an unmatched tracker counts down as in case 2
+                        tracker.available = true;
+                        tracker.countDown();
+                        if (tracker.dead()) {
+                            tracker.delete = true;
+                        }
                     }
 
                 }
@@ -334,6 +342,12 @@ namespace VVVV.Nodes {
                         trackCount++;
                     }
 
+                }
+
+                for (int i = trackerList.Count - 1; i >= 0; i--) {
+                    if (trackerList[i].delete) {
+                        trackerList.RemoveAt(i);
+                    }
                 }
 
                 return;
