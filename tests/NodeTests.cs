@@ -28,12 +28,14 @@ namespace VVVV.Nodes.Tests
         public static void SmallClustersAndFarMovesMakeNoTrackOrANewOne()
         {
             var f = Frames(Dll, Node,
+                "X=0.1; Y=0.1",
                 "X=0.1,0.5; Y=0.1,0.5; minPTS=3",
                 "X=0.1,0.12,0.9,0.92; Y=0.1,0.1,0.9,0.9; minPTS=2",
                 "X=0.5,0.52; Y=0.1,0.1");
             Assert.Equal("0", Pin(f[0], "BinSize"));
-            Assert.Equal("2", Pin(f[1], "BinSize"));
-            Assert.Equal("0.11,0.91,0.51", Pin(f[2], "X"));
+            Assert.Equal("0", Pin(f[1], "BinSize"));
+            Assert.Equal("2", Pin(f[2], "BinSize"));
+            Assert.Equal("0.11,0.91,0.51", Pin(f[3], "X"));
         }
     }
 

@@ -100,7 +100,7 @@ namespace VVVV.Nodes
                 ClusterY.Add(FY[0]);
                 ClusterC.Add(1);
                 
-                for (i = 0; i < SpreadMax; i++)
+                for (i = 1; i < SpreadMax; i++)
                 {
                     // Taken before the scan, so clusters added for this point are not compared
                     // again in the same pass.
@@ -160,10 +160,10 @@ namespace VVVV.Nodes
                                 PreW[m] = 1;
                             }
                         }
-                        else
+                        else if (j == 0)
                         {
-                            // Tracks outside FollowDistance of this cluster are flagged to age. A
-                            // later cluster in the same frame can reset the flag to 0.
+                            // Tracks outside FollowDistance of the first cluster are flagged to
+                            // age. A later cluster in the same frame can reset the flag to 0.
                             PreW[m] = 1;
                         }
                         
