@@ -113,7 +113,6 @@ namespace VVVV.Nodes
 	   r.x = smoothing * r.x + (1 - smoothing) * target.x;
 	   r.y = smoothing * r.y + (1 - smoothing) * target.y;
 	   r.angle = smoothing * r.angle + (1 - smoothing) * target.angle;
-	   r.angle = target.angle;
 	      
 	 }
 	}
