@@ -89,10 +89,11 @@ namespace VVVV.Nodes.Tests
         public static void EmptyConfigWaitsAndNoDepthNodeIsReported()
         {
             var host = Load();
+            var stderr = Console.Error;
             var error = new StringWriter();
             Console.SetError(error);
             var waiting = host.Frame("Skeleton=1; AlignTextures=1");
-            Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true });
+            Console.SetError(stderr);
             Assert.DoesNotContain("Exception", error.ToString());
             Assert.Equal("0", Pin(waiting, "UsersTexture"));
             Assert.Equal("0", Pin(waiting, "RgbTexture"));
