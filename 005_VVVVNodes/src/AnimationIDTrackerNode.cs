@@ -14,21 +14,21 @@ namespace VVVV.Nodes
 		 
 	 
 	  public int  id;  
-	  private double a;
-	  private double b;
-	  private double c;
+	  private double FX;
+	  private double FY;
+	  private double FAngle;
 	  //some getter/setters
 	   public double x {
-    get { return this.a; }
-    set { this.a = value; }
+    get { return this.FX; }
+    set { this.FX = value; }
 	   }
 	   public double y {
-	     get { return this.b; }
-	     set { this.b = value; } 
+	     get { return this.FY; }
+	     set { this.FY = value; } 
 	    }
 	    public double angle {
-	       get { return this.c; }
-	       set { this.c = value; } 
+	       get { return this.FAngle; }
+	       set { this.FAngle = value; } 
 	    }
 	     public Vector2D  pos {
 	       get { return new Vector2D (x,y); } 
@@ -55,16 +55,16 @@ namespace VVVV.Nodes
         public int timer = 127;
 	public int maxLifetime = 127 ;
 	public int id;
-	private Rectangle d;
-	private double e;
+	private Rectangle FTarget;
+	private double FSearchRadius;
 	//here also some getter/setters
 	public Rectangle target {
-		get { return this.d; }
-		set { this.d = value; }
+		get { return this.FTarget; }
+		set { this.FTarget = value; }
 	}
 	public double searchRadius {
-		get { return this.e; }
-		set { this.e = value; }
+		get { return this.FSearchRadius; }
+		set { this.FSearchRadius = value; }
 	}
         
 
