@@ -8,7 +8,7 @@ using VVVV.PluginInterfaces.V2;
 using VVVV.Utils.VColor;
 using VVVV.Utils.VMath;
 
-// STEP 1 : grab all used rectangles
+// grab all used rectangles
 
 namespace VVVV.Nodes {
     public class Rectangle {
@@ -53,7 +53,7 @@ namespace VVVV.Nodes {
         }
     }
 
-    // STEP 2: Tracking Animation
+    // Tracking Animation
     // List all rectangles.
     // For each already made tracker, find the closest matching rectangle.
     // Rectangles that were not matched become new trackers.
@@ -230,21 +230,21 @@ namespace VVVV.Nodes {
             // and cannot be matched until the next evaluation sets its radius.
             track(rects,(FInTimer as Spread<int>), (FInMaxLifetime as Spread<int>));
             // update test objects
-            foreach (Tracker i in trackerList) {
-                i.run(FInSMoothing[0],FInSearchRadius[0],FInSearchRadiusPercent[0]);
+            foreach (Tracker tracker in trackerList) {
+                tracker.run(FInSMoothing[0],FInSearchRadius[0],FInSearchRadiusPercent[0]);
             }
             // The output count follows the number of trackers, not the number of input rectangles.
             // It includes trackers that were not matched this frame.
-            int id = trackerList.Count;
+            int n = trackerList.Count;
 
-            FOutPos.SliceCount = id;
-            FOutSize.SliceCount = id;
-            FOutSearchRadius.SliceCount = id;
-            FOutId.SliceCount = id;
-            FOutTimer.SliceCount = id;
-            FOutAvailable.SliceCount = id;
+            FOutPos.SliceCount = n;
+            FOutSize.SliceCount = n;
+            FOutSearchRadius.SliceCount = n;
+            FOutId.SliceCount = n;
+            FOutTimer.SliceCount = n;
+            FOutAvailable.SliceCount = n;
 
-            for (int i = 0; i < id; i++) {
+            for (int i = 0; i < n; i++) {
                 FOutPos[i] = trackerList[i].r.pos;
                 FOutSize[i] = trackerList[i].r.size;
                 FOutSearchRadius[i] = trackerList[i].searchRadius;
@@ -259,17 +259,14 @@ namespace VVVV.Nodes {
         }
 
         public static double CalculateDistance(Vector2D location1, Vector2D location2) {
-            Vector2D vector1 = location1 - location2;
-            return vector1.Length;
+            return (location1 - location2).Length;
         }
 
         public double CheckSimilar(Rectangle rect1,Rectangle rect2) {
             // Similarity is the length of the size difference only, and position is ignored here.
             // Sizes (0.2, 0.6) and (0.3, 0.6) give 0.1, which passes the default threshold of 0.3.
             Vector2D diff = rect1.size - rect2.size;
-            double f = diff.Length;
-
-            return f;
+            return diff.Length;
         }
 
         // iterate through every Rect (from rectList) and compare with every Tracker (from trackerList)
@@ -376,12 +373,12 @@ namespace VVVV.Nodes {
                 for (int j = 0; j < trackerList.Count; j++) {
                     Tracker focusedTracker = trackerList[j];
 
-                    double dist = CheckSimilar(rects[i],focusedTracker.r);
-                    double distTest = CalculateDistance(rects[i].pos,focusedTracker.r.pos);
+                    double sim = CheckSimilar(rects[i],focusedTracker.r);
+                    double dist = CalculateDistance(rects[i].pos,focusedTracker.r.pos);
                     // A tracker can be claimed by only one rectangle, because a match sets
                     // available to false.
-                    if (dist < maxValue && focusedTracker.available && distTest < focusedTracker.searchRadius && dist<FInFitnessThreshold[0]) {
-                        maxValue = dist;
+                    if (sim < maxValue && focusedTracker.available && dist < focusedTracker.searchRadius && sim<FInFitnessThreshold[0]) {
+                        maxValue = sim;
                         maxIndex = j;
                     }
                 }
