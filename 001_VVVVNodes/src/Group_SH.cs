@@ -177,7 +177,7 @@ namespace VVVV.Nodes
                             i = i + 1;
                             PreX.Add(ClusterX[j]);
                             PreY.Add(ClusterY[j]);
-                            PreC.Add((double)ClusterC[j]);
+                            PreC.Add(ClusterC[j]);
                             PreT.Add(1);
                             PreW.Add(0);
 
@@ -188,7 +188,7 @@ namespace VVVV.Nodes
 
                             PreX[l] = (PreX[l] + ClusterX[j]) / 2;
                             PreY[l] = (PreY[l] + ClusterY[j]) / 2;
-                            PreC[l] = (double)ClusterC[j];
+                            PreC[l] = ClusterC[j];
                             PreT[l] = 0;
                             PreW[l] = 0;
                         }

@@ -186,7 +186,7 @@ namespace VVVV.Nodes
                 // 1,228,800 bytes.
                 DataRectangle rect = surface.LockRectangle(LockFlags.Discard);
                       //get the bitmap rectangle
-                rect.Data.WriteRange(bitmapPointer, (long)(w * h * 4));
+                rect.Data.WriteRange(bitmapPointer, w * h * 4);
 
                 surface.UnlockRectangle();
                 surface.Dispose();
@@ -212,7 +212,7 @@ namespace VVVV.Nodes
                 DataRectangle rect = surface.LockRectangle(LockFlags.Discard);
                 //get the bitmap rectangle
                 
-                rect.Data.WriteRange(RgbPointer, (long)(w * h * 4));
+                rect.Data.WriteRange(RgbPointer, w * h * 4);
 
                 surface.UnlockRectangle();
                 surface.Dispose();
@@ -241,7 +241,7 @@ namespace VVVV.Nodes
                 DataRectangle rect = surface.LockRectangle(LockFlags.Discard);
                 //get the bitmap rectangle
                 
-                rect.Data.WriteRange(MaskPointer, (long)(w * h));
+                rect.Data.WriteRange(MaskPointer, w * h);
 
                 surface.UnlockRectangle();
                 surface.Dispose();
