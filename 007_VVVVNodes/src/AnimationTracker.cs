@@ -341,11 +341,7 @@ namespace VVVV.Nodes {
 
                 }
 
-                for (int i = trackerList.Count - 1; i >= 0; i--) {
-                    if (trackerList[i].delete) {
-                        trackerList.RemoveAt(i);
-                    }
-                }
+                removeDeleted();
 
                 return;
             }
@@ -417,7 +413,12 @@ namespace VVVV.Nodes {
                 }
             }
 
-            // repeat for every focusedTracker
+            removeDeleted();
+        }
+
+        // repeat for every focusedTracker, from the end so RemoveAt leaves the indices still to
+        // visit in place
+        private void removeDeleted() {
             for (int i = trackerList.Count - 1; i >= 0; i--) {
                 Tracker focusedTracker = trackerList[i];
                 if (focusedTracker.delete) {
